@@ -133,9 +133,7 @@ namespace Lorlatro.RealtimeWellLog.RulesAnalyzer
                                                         {
                                                             writeLineAndLog("定时任务异常!", InfoLevelEnum.Info8);
                                                             writeLineAndLog(ex.Message, InfoLevelEnum.Info8);
-                                                            // This runs inside a timer callback, so the rethrown
-                                                            // exception does not reach the catch blocks of Main.
-                                                            throw;
+                                                            // Rethrown in a timer callback it would end the process; the next tick tries again.
                                                         }
                                                     },
                         interval:                   TimeSpan.FromHours(timerIntervalInHours)
