@@ -24,7 +24,7 @@ namespace Lorlatro.RealtimeWellLog.RulesAnalyzer
 
         static readonly ILogger _LOGGER = LogHelper.GetNLogger();
 
-        const double _DEFAUT_TIMER_INTERVAL = 0;
+        const double _DEFAULT_TIMER_INTERVAL = 0;
 
         static JobsRunner? _RUNNER;
 
@@ -35,7 +35,7 @@ namespace Lorlatro.RealtimeWellLog.RulesAnalyzer
             // This runs before anything else is loaded. On failure checkLicense ends the process.
             checkLicense();
 
-            double timerIntervalInHours = 0;
+            double timerIntervalInHours = _DEFAULT_TIMER_INTERVAL;
             bool isTimerMode = false;
 
             //处理命令行参数
@@ -62,7 +62,7 @@ namespace Lorlatro.RealtimeWellLog.RulesAnalyzer
                         }
                         catch
                         {
-                            timerIntervalInHours = 0;
+                            timerIntervalInHours = _DEFAULT_TIMER_INTERVAL;
                         }
                     }
 
