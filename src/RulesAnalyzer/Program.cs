@@ -166,7 +166,7 @@ namespace Lorlatro.RealtimeWellLog.RulesAnalyzer
             // + C leaves the loop.
             while (true)
             {
-                ijw.Next.ConsoleHelper.ReadKey("  按 Control + C 退出...", true);
+                ConsoleHelper.ReadKey("  按 Control + C 退出...", true);
             }
         }
 
