@@ -331,7 +331,7 @@ namespace Lorlatro.RealtimeWellLog.RulesAnalyzer
         /// <summary>
         /// Only the timer is released, and only once. A repeated call does nothing.
         /// </summary>
-        protected virtual void dispose(bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (!_disposedValue)
             {
@@ -346,7 +346,7 @@ namespace Lorlatro.RealtimeWellLog.RulesAnalyzer
 
         public void Dispose()
         {
-            dispose(disposing: true);
+            Dispose(disposing: true);
             GC.SuppressFinalize(this);
         }
     }
